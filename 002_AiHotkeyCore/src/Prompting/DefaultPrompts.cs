@@ -142,6 +142,6 @@ public static class DefaultPrompts
     /// Newline- and outer-whitespace-insensitive comparison. Multiline edit boxes round-trip text
     /// with normalized newlines, which must not make an untouched prompt look edited.
     /// </summary>
-    private static bool Same(string a, string b) =>
+    internal static bool Same(string a, string b) =>
         string.Equals(a.ReplaceLineEndings("\n").Trim(), b.ReplaceLineEndings("\n").Trim(), StringComparison.Ordinal);
 }

@@ -32,7 +32,7 @@ public interface IAiProvider
     /// </summary>
     string Id { get; }
 
-    /// <summary>Requests a completion; <paramref name="cancellationToken"/> cancellation propagates as OperationCanceledException.</summary>
+    /// <summary>Requests a completion; <paramref name="cancellationToken"/> cancellation surfaces as an <see cref="AiProviderException"/> of kind <see cref="AiErrorKind.Cancelled"/>.</summary>
     Task<AiCompletion> CompleteAsync(AiRequest request, CancellationToken cancellationToken);
 
     /// <summary>Provider model ids.</summary>

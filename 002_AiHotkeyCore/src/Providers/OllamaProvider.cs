@@ -166,7 +166,7 @@ public sealed class OllamaProvider(
     {
         try
         {
-            return await SendJsonAsync(method, path, body, cancellationToken).ConfigureAwait(false);
+            return await SendAsync(method, path, body, cancellationToken).ConfigureAwait(false);
         }
         catch (AiProviderException e) when (e.Kind == AiErrorKind.Network)
         {
@@ -174,15 +174,15 @@ public sealed class OllamaProvider(
             // do, not the raw transport exception the inner interface would surface.
             throw new AiProviderException(
                 AiErrorKind.Network, NotReachableMessage(Connection.BaseUri),
-                e.TechnicalDetail ?? e.UserMessage);
+                e.Detail ?? e.Message);
         }
         catch (AiProviderException e) when (e.Kind == AiErrorKind.ProviderError &&
-                                            IsModelNotFound(e.TechnicalDetail))
+                                            IsModelNotFound(e.Detail))
         {
             // Reclassified as Configuration because the fix is on the user's machine, not a retry;
             // the server's text is kept as the technical detail.
             throw new AiProviderException(
-                AiErrorKind.Configuration, ModelNotDownloadedMessage(Connection.Model), e.TechnicalDetail);
+                AiErrorKind.Configuration, ModelNotDownloadedMessage(Connection.Model), e.Detail);
         }
     }
 
@@ -213,8 +213,8 @@ public sealed class OllamaProvider(
         // text.
         var output = (json["message"] ?? throw Malformed("a 'message'"))["content"];
         return new(
-            OutputText: GetString(output) ?? "",
-            WasTruncated: GetString(json["done_reason"]) == "length",
+            Text: GetString(output) ?? "",
+            Truncated: GetString(json["done_reason"]) == "length",
             Model: GetString(json["model"]));
         // Local inference has no per-call charge, so no cost is reported.
     }

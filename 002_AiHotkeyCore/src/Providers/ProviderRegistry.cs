@@ -3,21 +3,6 @@ using AiHotkey.Core.Settings;
 
 namespace AiHotkey.Core.Providers;
 
-/// <summary>What the settings screen needs to know about an API key for a provider.</summary>
-public enum ApiKeyRequirement
-{
-    /// <summary>Providers such as OpenAI always need one.</summary>
-    Required,
-
-    /// <summary>Compatible endpoints may or may not need one.</summary>
-    Optional,
-
-    /// <summary>
-    /// Shown as needing no key; Ollama still sends one as a bearer token if the user enters it.
-    /// </summary>
-    None
-}
-
 /// <summary>
 /// Describes a selectable AI provider for the settings screen, and builds it on demand.
 /// </summary>

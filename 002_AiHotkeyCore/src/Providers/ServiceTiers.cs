@@ -37,7 +37,7 @@ public static class ServiceTiers
         switch (providerId)
         {
             // OpenAI is the only provider with per-model fan-out today.
-            case ProviderIds.OpenAi:
+            case ProviderIds.OpenAI:
                 // Standard always comes first. Flex and Priority are added only when the model
                 // starts with one of the listed prefixes; for example, "o3-pro" gets Flex but not
                 // Priority.

@@ -88,7 +88,7 @@ public sealed class RewriteService
             throw new AiProviderException(AiErrorKind.Configuration, "There is no text to rewrite.");
         }
         IAiProvider provider = CreateProvider(request, apiKeyOverride);
-        RewritePrompt prompt = PromptBuilder.Build(request.Instructions, request.WritingStyle, sourceText, taskNeutralWording: request.TaskNeutralWording);
+        RewritePrompt prompt = PromptBuilder.Build(request.Instructions, request.WritingStyle, sourceText, taskNeutral: request.TaskNeutralWording);
 
         // The stopwatch only feeds the response log line; it has no effect on the timeout, which
         // the provider connection carries.

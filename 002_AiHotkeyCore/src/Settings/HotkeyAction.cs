@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using AiHotkey.Core.Hotkeys;
-using AiHotkey.Core.Localization;
 using AiHotkey.Core.Providers;
 using AiHotkey.Core.Prompting;
 

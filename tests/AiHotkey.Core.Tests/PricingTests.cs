@@ -1,0 +1,86 @@
+using System.Net;
+using System.Net.Http.Headers;
+using AiHotkey.Core.Logging;
+using AiHotkey.Core.Pricing;
+
+namespace AiHotkey.Core.Tests;
+
+public sealed class PricingTests : IDisposable
+{
+    private const string ModelsDev = """
+        {"openai":{"models":{"gpt-x":{"cost":{"input":1.25,"output":10}},"free-ish":{"cost":{"input":1}}}},
+         "google":{"models":{"gemini-y":{"cost":{"input":0.3,"output":2.5}}}}}
+        """;
+
+    private readonly string _cache = Path.Combine(Path.GetTempPath(), "prices-" + Guid.NewGuid().ToString("N") + ".json");
+    private DateTime _now = new(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc);
+    private HttpResponseMessage _answer = Fresh();
+
+    public void Dispose() => File.Delete(_cache);
+
+    private static HttpResponseMessage Fresh()
+    {
+        var response = StubHandler.Json(ModelsDev);
+        response.Headers.ETag = new EntityTagHeaderValue("\"v1\"");
+        return response;
+    }
+
+    private (PriceService Prices, StubHandler Handler) Service()
+    {
+        var handler = new StubHandler((_, _) => _answer);
+        return (new PriceService(new HttpClient(handler), _cache, NullLog.Instance, () => _now), handler);
+    }
+
+    [Fact]
+    public async Task RefreshDownloadsAndLookupFindsTheModel()
+    {
+        var (prices, _) = Service();
+        bool updated = false;
+        prices.Updated += (_, _) => updated = true;
+
+        await prices.RefreshIfDueAsync();
+
+        Assert.True(updated);
+        Assert.Equal(new ModelPrice(1.25m, 10m), prices.Lookup("openai", " gpt-x ")!.Price);
+        Assert.Equal(new ModelPrice(0.3m, 2.5m), prices.Lookup("gemini", "models/gemini-y")!.Price);
+        Assert.Null(prices.Lookup("openai", "free-ish"));
+        // A restart the same day reads the saved list and asks nothing.
+        var (restarted, handler) = Service();
+        await restarted.RefreshIfDueAsync();
+        Assert.Empty(handler.Sent);
+        Assert.NotNull(restarted.Lookup("openai", "gpt-x"));
+    }
+
+    [Fact]
+    public async Task NotModifiedAndFailuresKeepTheList()
+    {
+        var (prices, handler) = Service();
+        await prices.RefreshIfDueAsync();
+        var checkedAt = prices.Current!.CheckedUtc;
+
+        _now = _now.AddDays(2);
+        _answer = new HttpResponseMessage(HttpStatusCode.NotModified);
+        await prices.RefreshIfDueAsync();
+        Assert.Equal("\"v1\"", handler.Sent[1].Request.Headers.IfNoneMatch.ToString());
+        Assert.Equal(checkedAt, prices.Current!.CheckedUtc);
+
+        _answer = new HttpResponseMessage(HttpStatusCode.BadGateway);
+        await prices.RefreshIfDueAsync();
+        Assert.NotNull(prices.Lookup("openai", "gpt-x"));
+
+        // Past the staleness limit no estimate is shown at all.
+        _now = checkedAt.AddDays(15);
+        Assert.Null(prices.Lookup("openai", "gpt-x"));
+    }
+
+    [Fact]
+    public void InterferenceIsNamed()
+    {
+        Assert.StartsWith("TLS", LookupInterference.Describe(new HttpRequestException("x",
+            new System.Security.Authentication.AuthenticationException("bad cert"))));
+        Assert.Equal("the request timed out", LookupInterference.Describe(new TaskCanceledException()));
+        Assert.StartsWith("name or connection failure", LookupInterference.Describe(new HttpRequestException(HttpRequestError.NameResolutionError, "no such host")));
+        Assert.Equal("HTTP 502 BadGateway", LookupInterference.Describe(new HttpRequestException("x", null, HttpStatusCode.BadGateway)));
+        Assert.Equal("disk full", LookupInterference.Describe(new IOException("disk full")));
+    }
+}
