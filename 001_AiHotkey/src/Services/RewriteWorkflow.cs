@@ -231,7 +231,7 @@ public sealed class RewriteWorkflow
         await _keyboard.WaitForModifiersReleasedAsync(timeoutMs: 1000, ct);
 
         // Queried while the selection is still live; classes the target as editable / not.
-        var inspection = action.ReplacementMode is ReplacementMode.ShowResult or ReplacementMode.CopyPaste
+        var inspection = action.ReplacementMode is ReplacementMode.ShowResult or ReplacementMode.Automatic
             ? TargetInspector.InspectAsync(_log)
             : Task.FromResult(TargetKind.Unknown);
 
@@ -276,7 +276,7 @@ public sealed class RewriteWorkflow
             
             result = await _rewrite.RewriteAsync(text, request, ct);
         }
-        catch (AiProviderException e) when (e.Kind == AiErrorKind.Canceled)
+        catch (AiProviderException e) when (e.Kind == AiErrorKind.Cancelled)
         {
             // The user's own doing; the clipboard was already put back.
             _log.Info($"Rewrite cancelled by the user ({action.Name}).");
@@ -288,7 +288,7 @@ public sealed class RewriteWorkflow
             _notify.Notify(isPrimary ? "Rewrite failed. Your text was not changed." : $"'{action.Name}' failed. Your text was not changed.", e.Message, NotificationKind.Error);
             // Only key problems go anywhere near Settings - a bad day of
             // service would otherwise bounce every hotkey press to the viewer.
-            if (e.Kind is AiErrorKind.MissingApiKey or AiErrorKind.Unauthorized)
+            if (e.Kind is AiErrorKind.Configuration or AiErrorKind.Authentication)
                 SettingsNeeded?.Invoke(this, EventArgs.Empty);
             return;
         }
@@ -308,7 +308,7 @@ public sealed class RewriteWorkflow
     {
         switch (action.ReplacementMode)
         {
-            case ReplacementMode.ShowPreview:
+            case ReplacementMode.Preview:
                 HideIndicator();
                 _notify.SetState(TrayState.Ready);
                 var preview = new PreviewWindow(original, result);
@@ -326,16 +326,16 @@ public sealed class RewriteWorkflow
                 }
                 break;
 
-            case ReplacementMode.CopyToClipboard:
+            case ReplacementMode.ClipboardOnly:
                 await _clipboard.SetTextAsync(result);
                 _notify.SetState(TrayState.Ready);
                 _notify.Notify("AI Hotkey", "Rewritten text copied to the clipboard.", NotificationKind.Info);
                 break;
 
             case ReplacementMode.ShowResult:
-            // CopyPaste falls back to the result window unless the inspection said Editable;
+            // Automatic falls back to the result window unless the inspection said Editable;
             // Unknown counts as not editable.
-            case ReplacementMode.CopyPaste when targetKind != TargetKind.Editable:
+            case ReplacementMode.Automatic when targetKind != TargetKind.Editable:
                 // Either the hotkey asks for the result window, or "Replace in
                 // selection" was asked of a non-editable target. Show the result
                 // in a floating window; its Replace button is offered only when
@@ -345,7 +345,7 @@ public sealed class RewriteWorkflow
                 Func<string, Task>? windowReplace = targetKind == TargetKind.Editable
                     ? edited => ReplaceFromResultWindowAsync(edited, target, action.Name)
                     : null;
-                ResultWindow.ShowResult(action.Name, result, onReplace: windowReplace);
+                ResultWindow.ShowResult(action.Name, result, null, windowReplace);
                 break;
 
             default:
@@ -417,7 +417,7 @@ public sealed class RewriteWorkflow
             case PasteOutcome.NotConfirmed:
                 _notify.SetState(TrayState.Ready);
                 HideIndicator();
-                ResultWindow.ShowResult(title, result, "This window didn't accept the paste. The result is also on your clipboard (Ctrl+V).", onReplace: null);
+                ResultWindow.ShowResult(title, result, "This window didn't accept the paste. The result is also on your clipboard (Ctrl+V).", replace: null);
                 break;
             default:
                 // The Error notification also sets the tray to Error, which its own timer clears.

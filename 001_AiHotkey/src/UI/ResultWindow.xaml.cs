@@ -71,7 +71,7 @@ public partial class ResultWindow : Window
     /// work area.</summary>
     private void PlaceNearPointer()
     {
-        var point = Cursor.Position;
+        var point = System.Windows.Forms.Cursor.Position;
         var work = Screen.FromPoint(point).WorkingArea;
         // Cursor and work area are in device pixels, while Left, Top, Width and Height are in
         // DIPs; at 125% a pointer at 1000 becomes 800.
