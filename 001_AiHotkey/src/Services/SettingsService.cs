@@ -28,8 +28,22 @@ public sealed class SettingsService
         }
     }
 
-    /// <summary>The settings in use.</summary>
-    public AppSettings Current { get; private set; }
+    /// <summary>The settings in use; the settings window replaces them with its saved copy.</summary>
+    public AppSettings Current { get; set; }
+
+    /// <summary>
+    /// A deep copy of <see cref="Current"/> to edit, so Cancel drops the edits. The registration
+    /// flags are not part of the file, so they are copied across by hand.
+    /// </summary>
+    public AppSettings CloneCurrent()
+    {
+        var copy = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(Current, Options), Options)!;
+        foreach (var action in copy.Actions)
+        {
+            action.NeedsAttention = Current.Actions.Any(a => a.Id == action.Id && a.NeedsAttention);
+        }
+        return copy;
+    }
 
     private AppSettings Load()
     {
