@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using AiHotkey.Core.Licensing;
@@ -36,8 +37,18 @@ public partial class SettingsWindow : Window
     private readonly RewriteService _rewrite;
     private readonly PriceService _prices;
     private readonly LicenseManager _license;
+    private static readonly Dictionary<AppearanceMode, string> Appearances = new()
+    {
+        [AppearanceMode.MatchWindows] = "Match Windows",
+        [AppearanceMode.Light] = "Light",
+        [AppearanceMode.Dark] = "Dark",
+    };
+
     private readonly ICredentialStore _credentials;
-    private readonly Func<string?, IReadOnlyDictionary<string, HotkeyRegistrationResult>> _registerHotkeys;
+    private readonly StartupService _startup;
+    private readonly string _logDirectory;
+    /// <summary>Puts the saved settings into effect (hotkeys, tray texts, theme, log) and returns the registration results.</summary>
+    private readonly Func<string?, IReadOnlyDictionary<string, HotkeyRegistrationResult>> _applySettings;
     /// <summary>Keys typed since the last save, by provider id; a blank one deletes the stored key.</summary>
     private readonly Dictionary<string, string> _typedKeys = [];
     private readonly CancellationTokenSource _closing = new();
@@ -51,8 +62,8 @@ public partial class SettingsWindow : Window
     private bool _loading;
 
     public SettingsWindow(SettingsService settings, HotkeyService hotkeys, RewriteService rewrite, PriceService prices,
-        LicenseManager license, ICredentialStore credentials,
-        Func<string?, IReadOnlyDictionary<string, HotkeyRegistrationResult>> registerHotkeys)
+        LicenseManager license, ICredentialStore credentials, StartupService startup, string logDirectory,
+        Func<string?, IReadOnlyDictionary<string, HotkeyRegistrationResult>> applySettings)
     {
         InitializeComponent();
         _settings = settings;
@@ -61,7 +72,9 @@ public partial class SettingsWindow : Window
         _prices = prices;
         _license = license;
         _credentials = credentials;
-        _registerHotkeys = registerHotkeys;
+        _startup = startup;
+        _logDirectory = logDirectory;
+        _applySettings = applySettings;
         _draft = settings.CloneCurrent();
         _licenseState = license.Evaluate();
         _selected = _draft.Primary;
@@ -70,6 +83,12 @@ public partial class SettingsWindow : Window
         ModeBox.ItemsSource = Modes;
         TemplateBox.ItemsSource = Templates.All;
         TemplateBox.SelectedIndex = 0;
+        AppearanceBox.ItemsSource = Appearances;
+        AppearanceBox.SelectedValue = _draft.Appearance;
+        StartupBox.IsChecked = _startup.IsEnabled();
+        MaxCharsBox.Text = _draft.MaxSelectionChars.ToString();
+        DiagnosticsBox.IsChecked = _draft.DiagnosticsEnabled;
+        EulaLink.NavigateUri = new Uri(Product.EulaUrl);
         _prices.Updated += OnPricesUpdated;
         Closed += (_, _) =>
         {
@@ -78,7 +97,11 @@ public partial class SettingsWindow : Window
             _hotkeys.Resume();
         };
         RefreshList();
+        RefreshLicense();
     }
+
+    /// <summary>Brings the License page to the front.</summary>
+    public void ShowLicensePage() => Pages.SelectedItem = LicensePage;
 
     /// <summary>Rebuilds the list: the first hotkey, then the Pro hotkeys or a placeholder, keeping the selection.</summary>
     private void RefreshList()
@@ -411,6 +434,17 @@ public partial class SettingsWindow : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         string selectedId = _selected.Id;
+        _draft.Appearance = (AppearanceMode)AppearanceBox.SelectedValue;
+        _draft.DiagnosticsEnabled = DiagnosticsBox.IsChecked == true;
+        if (int.TryParse(MaxCharsBox.Text, out int maxChars) && maxChars > 0)
+        {
+            _draft.MaxSelectionChars = maxChars;
+        }
+        if (StartupBox.IsChecked != _startup.IsEnabled() && !_startup.Apply(StartupBox.IsChecked == true))
+        {
+            SaveStatus.Text = "Start with Windows could not be changed; the log has the details.";
+            return;
+        }
         _settings.Current = _draft;
         _settings.Save();
         foreach (var (providerId, key) in _typedKeys)
@@ -428,7 +462,7 @@ public partial class SettingsWindow : Window
         }
         _typedKeys.Clear();
         _licenseState = _license.Evaluate();
-        _registration = _registerHotkeys(selectedId);
+        _registration = _applySettings(selectedId);
         _draft = _settings.CloneCurrent();
         _selected = _draft.Actions.First(a => a.Id == selectedId);
         RefreshList();
@@ -436,6 +470,75 @@ public partial class SettingsWindow : Window
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>The licence's state, the activation on record, and what can be bought from here.</summary>
+    private void RefreshLicense()
+    {
+        _licenseState = _license.Evaluate();
+        LicenseStateText.Text = _licenseState.Describe();
+        LicenseInfo? info = _licenseState.License;
+        ActivationRecord? activation = info is null ? null : _license.ReadActivation();
+        LicenseDetails.Text = info is null ? "" : $"{info.Edition} edition, license {info.LicenseId}."
+            + (activation is null ? "" : $" Activated on {activation.ActivatedAtUtc.ToLocalTime():d MMM yyyy}, with the End User Licence Agreement of {activation.EulaDate} accepted on {activation.EulaAcceptedAtUtc.ToLocalTime():d MMM yyyy}.");
+        DisableKeyButton.Visibility = info is null ? Visibility.Collapsed : Visibility.Visible;
+
+        BuyPanel.Children.Clear();
+        if (info is null)
+        {
+            BuyPanel.Children.Add(LinkLine($"Standard, {Product.Price}: {Product.StandardSummary}. ", "Buy Standard", Product.PurchaseUrl));
+            BuyPanel.Children.Add(LinkLine($"Pro, {Product.ProPrice}: {Product.ProSummary}. ", "Buy Pro", Product.PurchaseUrl));
+        }
+        else if (info.Edition == LicenseEdition.Standard)
+        {
+            BuyPanel.Children.Add(LinkLine($"Pro: {Product.ProSummary}. Upgrade for {Product.ProUpgradePrice}. ", "Upgrade to Pro", Product.UpgradeUrlFor(info.LicenseId)));
+        }
+        BuyPanel.Children.Add(LinkLine("Know someone who would like it? ", "Refer a friend", Product.ReferUrl));
+        BuyPanel.Children.Add(LinkLine("Questions: ", Product.SupportEmail, "mailto:" + Product.SupportEmail));
+    }
+
+    private TextBlock LinkLine(string text, string linkText, string url)
+    {
+        var link = new Hyperlink(new Run(linkText)) { NavigateUri = new Uri(url) };
+        link.RequestNavigate += Link_RequestNavigate;
+        var line = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
+        line.Inlines.Add(text);
+        line.Inlines.Add(link);
+        return line;
+    }
+
+    /// <summary>Activates the typed key; the agreement's tick is what records the acceptance time.</summary>
+    private void Activate_Click(object sender, RoutedEventArgs e)
+    {
+        string? error = _license.Activate(LicenseKeyBox.Text, EulaBox.IsChecked == true ? DateTime.UtcNow : null);
+        ActivateResult.Text = error ?? "Activated. Thank you for buying AI Hotkey.";
+        if (error is null)
+        {
+            LicenseKeyBox.Clear();
+            LicenseChanged();
+        }
+    }
+
+    private void DisableKey_Click(object sender, RoutedEventArgs e)
+    {
+        if (System.Windows.MessageBox.Show(this, LicenseManager.DisableKeyPrompt, "AI Hotkey", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+        _license.Deactivate();
+        ActivateResult.Text = "The key is disabled on this computer.";
+        LicenseChanged();
+    }
+
+    /// <summary>A new licence state changes which hotkeys are live, the tray's text and the list's parked rows.</summary>
+    private void LicenseChanged()
+    {
+        _applySettings(null);
+        RefreshLicense();
+        RefreshList();
+    }
+
+    private void OpenLogs_Click(object sender, RoutedEventArgs e)
+        => Process.Start(new ProcessStartInfo(_logDirectory) { UseShellExecute = true });
 
     private void Link_RequestNavigate(object sender, RequestNavigateEventArgs e)
     {
