@@ -153,4 +153,12 @@ public class LicenseTests
         Assert.True(trial.AddsTrialMarker);
         Assert.False(pro.AddsTrialMarker);
     }
+
+    [Fact]
+    public void MarkersAndUpgradeLinksKeepTheirShape()
+    {
+        Assert.Equal("  [Trial Version] hi", TrialMarker.Apply("  hi"));
+        Assert.Equal(Product.ProUpgradeUrl + "?license=AB12x", Product.UpgradeUrlFor("AB 12/x"));
+        Assert.Equal(Product.ProUpgradeUrl, Product.UpgradeUrlFor(" /?"));
+    }
 }

@@ -73,6 +73,21 @@ public sealed class PricingTests : IDisposable
         Assert.Null(prices.Lookup("openai", "gpt-x"));
     }
 
+    [Theory]
+    [InlineData(0, "$0")]
+    [InlineData(0.00005, "less than $0.0001")]
+    [InlineData(0.00585, "$0.006")]
+    [InlineData(0.125, "$0.13")]
+    public void SmallCostsReadAsWords(double usd, string expected) => Assert.Equal(expected, PriceText.Small((decimal)usd));
+
+    [Fact]
+    public void EstimateReadsPerMillionAndPerParagraph()
+    {
+        var info = new PriceInfo(new ModelPrice(0.075m, 2.5m), DateTime.UtcNow);
+
+        Assert.Equal("About $0.075 per 1M input · $2.5 per 1M output tokens · roughly $0.0004 per paragraph rewrite", PriceText.Estimate(info));
+    }
+
     [Fact]
     public void InterferenceIsNamed()
     {

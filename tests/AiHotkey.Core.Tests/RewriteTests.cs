@@ -178,9 +178,12 @@ public class RewriteTests
         Assert.Equal(AiErrorKind.Configuration, notPulled.Kind);
         Assert.Contains("ollama pull m1", notPulled.Message);
 
-        var cut = await Fails("ollama", (_, _) => StubHandler.Json("""{"prompt_eval_count":12,"message":{"content":"Sorry?"}}"""),
+        string? body = null;
+        var cut = await Fails("ollama", (_, b) => { body = b; return StubHandler.Json("""{"prompt_eval_count":12,"message":{"content":"Sorry?"}}"""); },
             text: new string('x', 6000));
         Assert.Contains("only part of your text", cut.Message);
+        // A prompt past Ollama's default window asks for a larger one.
+        Assert.Contains("\"num_ctx\":8192", body);
     }
 
     [Fact]
