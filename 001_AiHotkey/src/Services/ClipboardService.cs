@@ -89,14 +89,10 @@ public sealed class ClipboardService : IDisposable
         }
         try
         {
-            nint handle = NativeMethods.GetClipboardData(NativeMethods.CF_UNICODETEXT);
-            nint pointer = handle == 0 ? 0 : NativeMethods.GlobalLock(handle);
-            if (pointer == 0)
-            {
-                return null;
-            }
-            try { return Marshal.PtrToStringUni(pointer); }
-            finally { NativeMethods.GlobalUnlock(handle); }
+            // The memory block can be longer than the text, which ends at the first NUL.
+            return ReadBytes(NativeMethods.GetClipboardData(NativeMethods.CF_UNICODETEXT)) is { } data
+                ? System.Text.Encoding.Unicode.GetString(data).Split('\0')[0]
+                : null;
         }
         finally
         {
@@ -118,7 +114,7 @@ public sealed class ClipboardService : IDisposable
         try
         {
             NativeMethods.EmptyClipboard();
-            Put(NativeMethods.CF_UNICODETEXT, System.Text.Encoding.Unicode.GetBytes(text + "\0"));
+            PutText(text);
             if (!includeInHistory)
             {
                 Put(NativeMethods.RegisterClipboardFormatW("CanIncludeInClipboardHistory"), new byte[4]);
@@ -141,6 +137,9 @@ public sealed class ClipboardService : IDisposable
             await Task.Delay(10);
         }
     }
+
+    /// <summary>Sets <paramref name="text"/> as NUL-terminated Unicode text.</summary>
+    internal static void PutText(string text) => Put(NativeMethods.CF_UNICODETEXT, System.Text.Encoding.Unicode.GetBytes(text + "\0"));
 
     /// <summary>Allocates movable global memory holding <paramref name="data"/>; the clipboard owns it once set.</summary>
     internal static void Put(uint format, byte[] data)

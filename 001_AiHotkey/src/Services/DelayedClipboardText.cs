@@ -108,7 +108,7 @@ public sealed class DelayedClipboardText : IDisposable
                 RefusedReads++;
                 return 0;
             }
-            ClipboardService.Put(NativeMethods.CF_UNICODETEXT, System.Text.Encoding.Unicode.GetBytes(_text + "\0"));
+            ClipboardService.PutText(_text);
             WasRead = true;
             _read.TrySetResult();
         }

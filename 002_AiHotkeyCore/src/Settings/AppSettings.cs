@@ -21,7 +21,7 @@ public sealed class AppSettings
     public HotkeyAction Primary => Actions[0];
 
     /// <summary>Saved connection settings, keyed by provider id.</summary>
-    public Dictionary<string, ProviderSettings> Providers { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, ProviderSettings> Providers { get; set; } = [];
 
     /// <summary>Off unregisters every shortcut without losing them.</summary>
     public bool HotkeysEnabled { get; set; } = true;
