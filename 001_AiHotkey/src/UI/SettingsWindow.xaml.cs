@@ -32,11 +32,6 @@ public partial class SettingsWindow : Window
         [ReplacementMode.Automatic] = "Replace where editable, else show in a window",
     };
 
-    private readonly SettingsService _settings;
-    private readonly HotkeyService _hotkeys;
-    private readonly RewriteService _rewrite;
-    private readonly PriceService _prices;
-    private readonly LicenseManager _license;
     private static readonly Dictionary<AppearanceMode, string> Appearances = new()
     {
         [AppearanceMode.MatchWindows] = "Match Windows",
@@ -44,6 +39,11 @@ public partial class SettingsWindow : Window
         [AppearanceMode.Dark] = "Dark",
     };
 
+    private readonly SettingsService _settings;
+    private readonly HotkeyService _hotkeys;
+    private readonly RewriteService _rewrite;
+    private readonly PriceService _prices;
+    private readonly LicenseManager _license;
     private readonly ICredentialStore _credentials;
     private readonly StartupService _startup;
     private readonly string _logDirectory;
