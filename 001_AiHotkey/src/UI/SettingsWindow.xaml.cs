@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -391,7 +392,7 @@ public partial class SettingsWindow : Window
 
     private void TokensBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (!_loading && int.TryParse(TokensBox.Text, out int tokens) && tokens > 0) _selected.MaxOutputTokens = tokens;
+        if (!_loading && int.TryParse(TokensBox.Text, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out int tokens) && tokens > 0) _selected.MaxOutputTokens = tokens;
     }
 
     /// <summary>Sends the connectivity check with the typed key; an unlicensed copy's reply carries the trial marker.</summary>
@@ -436,7 +437,7 @@ public partial class SettingsWindow : Window
         string selectedId = _selected.Id;
         _draft.Appearance = (AppearanceMode)AppearanceBox.SelectedValue;
         _draft.DiagnosticsEnabled = DiagnosticsBox.IsChecked == true;
-        if (int.TryParse(MaxCharsBox.Text, out int maxChars) && maxChars > 0)
+        if (int.TryParse(MaxCharsBox.Text, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out int maxChars) && maxChars > 0)
         {
             _draft.MaxSelectionChars = maxChars;
         }
@@ -445,6 +446,8 @@ public partial class SettingsWindow : Window
             SaveStatus.Text = "Start with Windows could not be changed; the log has the details.";
             return;
         }
+        // Hotkeys on/off has no control here; the tray may have changed it since the window opened.
+        _draft.HotkeysEnabled = _settings.Current.HotkeysEnabled;
         _settings.Current = _draft;
         _settings.Save();
         foreach (var (providerId, key) in _typedKeys)
