@@ -136,6 +136,8 @@ public class LicenseTests
             action.Hotkey = new HotkeySetting(HotkeyModifiers.Control | HotkeyModifiers.Alt, 0x30 + i);
             settings.Actions.Add(action);
         }
+        // The first hotkey is live even when switched off, as its fixed-on tray row shows.
+        settings.Actions[0].Enabled = false;
         settings.Actions[2].Enabled = false;
         var trial = new LicenseState(LicenseStatus.Trial, 5, null);
         var standard = new LicenseState(LicenseStatus.Licensed, 0, new LicenseInfo("L", LicenseEdition.Standard, null));
