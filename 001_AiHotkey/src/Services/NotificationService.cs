@@ -316,7 +316,12 @@ public sealed class NotificationService : IDisposable
         _errorReset.Stop();
         _blink.Stop();
         _tray.Visible = false;
+        // NotifyIcon leaves its menu undisposed, and a menu item leaves the font it was given.
+        var menu = _tray.ContextMenuStrip!;
+        var bold = menu.Items[0].Font;
         _tray.Dispose();
+        menu.Dispose();
+        bold.Dispose();
         _icons.Dispose();
     }
 }

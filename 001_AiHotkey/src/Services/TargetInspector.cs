@@ -51,7 +51,15 @@ public static class TargetInspector
                 return ((Automation.ValuePattern)pattern).Current.IsReadOnly ? TargetKind.ReadOnly : TargetKind.Editable;
             }
 
-            // A focused document or text element without a value pattern cannot take a paste.
+            // A text pattern's read-only attribute answers the same for a rich-text editor that has
+            // no value pattern.
+            if (element.TryGetCurrentPattern(Automation.TextPattern.Pattern, out object text)
+                && ((Automation.TextPattern)text).DocumentRange.GetAttributeValue(Automation.TextPattern.IsReadOnlyAttribute) is bool readOnly)
+            {
+                return readOnly ? TargetKind.ReadOnly : TargetKind.Editable;
+            }
+
+            // A focused document or text element without either answer cannot take a paste.
             Automation.ControlType controlType = element.Current.ControlType;
             if (controlType == Automation.ControlType.Document || controlType == Automation.ControlType.Text)
             {
