@@ -62,7 +62,12 @@ public sealed class PricingTests : IDisposable
         _answer = new HttpResponseMessage(HttpStatusCode.NotModified);
         await prices.RefreshIfDueAsync();
         Assert.Equal("\"v1\"", handler.Sent[1].Request.Headers.IfNoneMatch.ToString());
+        // The confirmed list counts as checked now, on disk too, so a restart asks nothing.
+        checkedAt = _now;
         Assert.Equal(checkedAt, prices.Current!.CheckedUtc);
+        var (restarted, restartedHandler) = Service();
+        await restarted.RefreshIfDueAsync();
+        Assert.Empty(restartedHandler.Sent);
 
         _answer = new HttpResponseMessage(HttpStatusCode.BadGateway);
         await prices.RefreshIfDueAsync();

@@ -348,7 +348,7 @@ public sealed class PriceService
                 // without being buffered whole.
                 using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
 
-                // A 304 leaves the list and its CheckedUtc as they were.
+                // A 304 keeps the list; only its CheckedUtc moves on, below.
                 if (response.StatusCode != System.Net.HttpStatusCode.NotModified)
                 {
                     // Any other failure status throws into the catch below and is logged.
@@ -368,6 +368,14 @@ public sealed class PriceService
                         File.WriteAllText(_cacheFile, fetched.ToCacheJson());
                         Updated?.Invoke(this, EventArgs.Empty);
                     }
+                }
+                else
+                {
+                    // The server confirms the list we hold is current, so it counts as checked now,
+                    // in memory and in the cache.
+                    string json;
+                    lock (_gate) { _list!.CheckedUtc = _now(); json = _list.ToCacheJson(); }
+                    File.WriteAllText(_cacheFile, json);
                 }
             }
         }
