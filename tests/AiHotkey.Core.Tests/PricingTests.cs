@@ -56,26 +56,29 @@ public sealed class PricingTests : IDisposable
     {
         var (prices, handler) = Service();
         await prices.RefreshIfDueAsync();
-        var checkedAt = prices.Current!.CheckedUtc;
+        bool updated = false;
+        prices.Updated += (_, _) => updated = true;
 
-        _now = _now.AddDays(2);
+        // Past the staleness limit no estimate is shown at all.
+        _now = _now.AddDays(15);
+        Assert.Null(prices.Lookup("openai", "gpt-x"));
         _answer = new HttpResponseMessage(HttpStatusCode.NotModified);
         await prices.RefreshIfDueAsync();
+        Assert.True(updated);
         Assert.Equal("\"v1\"", handler.Sent[1].Request.Headers.IfNoneMatch.ToString());
-        // The confirmed list counts as checked now, on disk too, so a restart asks nothing.
-        checkedAt = _now;
-        Assert.Equal(checkedAt, prices.Current!.CheckedUtc);
+        // The confirmed list counts as checked now, on disk too, so a restart asks nothing, and an
+        // open Settings window hears that its estimates show again.
+        Assert.Equal(_now, prices.Current!.CheckedUtc);
+        Assert.NotNull(prices.Lookup("openai", "gpt-x"));
         var (restarted, restartedHandler) = Service();
         await restarted.RefreshIfDueAsync();
         Assert.Empty(restartedHandler.Sent);
 
+        _now = _now.AddDays(1);
         _answer = new HttpResponseMessage(HttpStatusCode.BadGateway);
         await prices.RefreshIfDueAsync();
+        Assert.Equal(3, handler.Sent.Count);
         Assert.NotNull(prices.Lookup("openai", "gpt-x"));
-
-        // Past the staleness limit no estimate is shown at all.
-        _now = checkedAt.AddDays(15);
-        Assert.Null(prices.Lookup("openai", "gpt-x"));
     }
 
     [Theory]

@@ -256,7 +256,7 @@ public sealed class PriceService
 
     /// <summary>
     /// Raised from the refresh continuation, which may not be the UI thread. It fires only after
-    /// the new list is in memory and saved.
+    /// a new list, or a confirmed one's check time, is in memory and saved.
     /// </summary>
     public event EventHandler? Updated;
 
@@ -376,6 +376,7 @@ public sealed class PriceService
                     string json;
                     lock (_gate) { _list!.CheckedUtc = _now(); json = _list.ToCacheJson(); }
                     File.WriteAllText(_cacheFile, json);
+                    Updated?.Invoke(this, EventArgs.Empty);
                 }
             }
         }
