@@ -40,7 +40,7 @@ public sealed class HotkeyService : IDisposable
         _window = new HwndSource(new HwndSourceParameters("AIHotkey.HotkeySink")
         {
             // HWND_MESSAGE parent makes this a message-only window: not drawable, ever.
-            ParentWindow = new IntPtr(-3),
+            ParentWindow = NativeMethods.HWND_MESSAGE,
             WindowStyle = 0,
         });
         _window.AddHook(WndProc);

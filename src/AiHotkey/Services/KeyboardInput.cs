@@ -14,7 +14,7 @@ public sealed class KeyboardInput
     private const ushort UnassignedVk = 0xE8;
 
     // Marks our own events.
-    private static readonly nint ExtraInfo = (nint)0x41484B59;
+    private static readonly nint ExtraInfo = 0x41484B59;
     /// <summary>
     /// Left and right keys are listed separately, so a synthetic release targets the exact key that
     /// is held.
