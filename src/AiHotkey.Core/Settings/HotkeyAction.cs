@@ -32,7 +32,7 @@ public sealed class HotkeyAction
     public ServiceTier ServiceTier { get; set; } = default;
 
     public int MaxOutputTokens { get; set; } = 4096;
-    public int TimeoutSeconds { get; set; } = 60;
+    public int TimeoutSeconds { get; set; } = ProviderDescriptor.StandardTimeoutSeconds;
 
     public HotkeySetting? Hotkey { get; set; }
     public ReplacementMode ReplacementMode { get; set; }

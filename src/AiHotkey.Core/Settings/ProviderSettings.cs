@@ -1,3 +1,5 @@
+using AiHotkey.Core.Providers;
+
 namespace AiHotkey.Core.Settings;
 
 /// <summary>
@@ -11,7 +13,7 @@ public sealed class ProviderSettings
     /// <summary>The model an action uses when it names none of its own.</summary>
     public string Model { get; set; } = "";
 
-    public int TimeoutSeconds { get; set; } = 60;
+    public int TimeoutSeconds { get; set; } = ProviderDescriptor.StandardTimeoutSeconds;
 
     /// <summary>The user's explicit choice to allow plain HTTP to a non-loopback host.</summary>
     public bool AllowInsecureHttp { get; set; }
