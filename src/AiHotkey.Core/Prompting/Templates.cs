@@ -561,11 +561,10 @@ public static class Templates
     /// Static property initializers run in the order they are written. Every template must be
     /// declared above All and StarterProHotkeys, because those lists are built from these
     /// properties when the class is first used. If a template were moved below them, its slot in
-    /// the list would hold null. This template uses the literal "rewrite" rather than RewriteId;
-    /// the two must stay equal for Find to return it by id.
+    /// the list would hold null.
     /// </summary>
     public static HotkeyTemplate Rewrite { get; } =
-        new("rewrite",
+        new(RewriteId,
             "Rewrite",
             "I know what I want to say, make it good.",
             """
@@ -717,11 +716,10 @@ public static class Templates
 
     /// <summary>
     /// These instruction and style literals are the same text as PromptInstructions and
-    /// PromptStyle. This template keeps its own copy, so all three places must change together. The
-    /// id literal "prompt" must equal PromptId.
+    /// PromptStyle. This template keeps its own copy, so all three places must change together.
     /// </summary>
     public static HotkeyTemplate Prompt { get; } =
-        new("prompt",
+        new(PromptId,
             "Prompt",
             "I know what I want AI to do, make the instruction good.",
             """
@@ -934,7 +932,7 @@ public static class Templates
     internal static IReadOnlyDictionary<string, TemplateVersion[]> PreviousVersions { get; } =
         new Dictionary<string, TemplateVersion[]>
         {
-            ["prompt"] =
+            [PromptId] =
             [
                 new(
                     """
@@ -969,7 +967,7 @@ public static class Templates
                     """,
                     ReplacementMode.AutoReplace)
             ],
-            ["summarize"] =
+            [SummarizeId] =
             [
                 new(
                     """
@@ -1002,7 +1000,7 @@ public static class Templates
                     """,
                     ReplacementMode.ShowResult)
             ],
-            ["guide"] =
+            [GuideId] =
             [
                 new(
                     """
@@ -1039,7 +1037,7 @@ public static class Templates
                     """,
                     ReplacementMode.AutoReplace)
             ],
-            ["actions"] =
+            [ActionsId] =
             [
                 new(
                     """

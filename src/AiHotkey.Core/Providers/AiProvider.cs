@@ -21,7 +21,7 @@ public sealed class AnthropicProvider : HttpAiProvider
     }
 
     /// <inheritdoc />
-    public override string Id => "anthropic";
+    public override string Id => ProviderIds.Anthropic;
 
     /// <inheritdoc />
     protected override void ApplyHeaders(HttpRequestMessage request)
@@ -248,7 +248,7 @@ public sealed class OpenAiProvider : ChatCompletionsProvider
     }
 
     /// <inheritdoc />
-    public override string Id => "openai";
+    public override string Id => ProviderIds.OpenAI;
 
     /// <inheritdoc />
     protected override string MaxTokensField => "max_completion_tokens";
@@ -267,7 +267,7 @@ public sealed class OpenAiCompatibleProvider : ChatCompletionsProvider
     }
 
     /// <inheritdoc />
-    public override string Id => "openai-compatible";
+    public override string Id => ProviderIds.OpenAICompatible;
 
     /// <inheritdoc />
     protected override string MaxTokensField => "max_tokens";

@@ -32,7 +32,7 @@ public sealed class OllamaProvider(
     /// </summary>
     internal const int MaxContext = 32768;
 
-    public override string Id => "ollama";
+    public override string Id => ProviderIds.Ollama;
 
     protected override void ApplyHeaders(HttpRequestMessage request)
     {

@@ -53,7 +53,7 @@ public sealed class RewriteService
         }
         // An unreplaced <LANGUAGE> placeholder would be sent to the model literally, so the check
         // stops before any request and names the action that still holds it.
-        if (request.Instructions.Contains("<LANGUAGE>", StringComparison.Ordinal))
+        if (request.Instructions.Contains(Templates.LanguagePlaceholder, StringComparison.Ordinal))
         {
             return new(false, $"Replace <LANGUAGE> in the instructions of '{request.ActionName}' with the language you want.");
         }
