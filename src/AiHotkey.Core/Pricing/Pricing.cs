@@ -130,13 +130,13 @@ public sealed class PriceList
     {
         // Each model is written as [input, output]. FromCacheJson reads index 0 then 1, so this
         // order must stay.
-        var models = new JsonObject();
+        var prices = new JsonObject();
         foreach (var (providerId, provider) in Prices)
         {
-            var models_ = new JsonObject();
+            var models = new JsonObject();
             foreach (var (model, price) in provider)
-                models_[model] = new JsonArray(price.InputPer1M, price.OutputPer1M);
-            models[providerId] = models_;
+                models[model] = new JsonArray(price.InputPer1M, price.OutputPer1M);
+            prices[providerId] = models;
         }
 
         // "O" keeps the UTC kind, and RoundtripKind restores it, so the staleness arithmetic still
@@ -146,7 +146,7 @@ public sealed class PriceList
             ["source"] = SourceUrl,
             ["checkedUtc"] = CheckedUtc.ToString("O"),
             ["etag"] = ETag,
-            ["prices"] = models,
+            ["prices"] = prices,
         }.ToJsonString();
     }
 
