@@ -79,7 +79,7 @@ public static class DefaultPrompts
         """;
 
     /// <summary>Phrasing tendencies: how the rewrite should sound. Kept separate so that "Default" and
-    /// "Formal" share one set of corrective instructions and differ only in tone (#33).</summary>
+    /// "Formal" share one set of corrective instructions and differ only in tone.</summary>
     public const string WritingStyle = """
         Write like a knowledgeable person communicating naturally.
 

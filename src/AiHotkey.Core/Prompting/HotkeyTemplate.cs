@@ -3,7 +3,8 @@ using AiHotkey.Core.Settings;
 namespace AiHotkey.Core.Prompting;
 
 /// <summary>
-/// Реализация шаблона горячей клавиши
+/// A built-in hotkey preset, from which a new action takes its name, description, instructions,
+/// writing style and result mode.
 /// </summary>
 public sealed record HotkeyTemplate(
     string Id,

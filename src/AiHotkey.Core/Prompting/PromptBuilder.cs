@@ -31,7 +31,7 @@ public static class PromptBuilder
 
     /// <summary>
     /// The delimiter for task-neutral prompts, whose source text is generic material rather than
-    /// "text to rewrite", so the tag name does not bias the model toward rewriting it (#51).
+    /// "text to rewrite", so the tag name does not bias the model toward rewriting it.
     /// </summary>
     public const string NeutralTag = "source_text";
 
@@ -43,7 +43,7 @@ public static class PromptBuilder
     /// omitted entirely rather than replaced with the built-in text.
     /// </summary>
     /// <param name="taskNeutral">
-    /// A preset whose source text is generic material, not to rewrite ("Summarize", #51). It gets a
+    /// A preset whose source text is generic material, not to rewrite ("Summarize"). It gets a
     /// plain "process this" posture with the same tag-safety machinery underneath.
     /// </param>
     public static RewritePrompt Build(string? rewriteInstructions, string? writingStyle, string sourceText,

@@ -6,7 +6,7 @@ namespace AiHotkey.Core.Providers;
 /// synchronous rewrite, where the user is waiting far too long to want it.
 ///
 /// The capability list lives here rather than in the UI so the settings window and the request path
-/// agree on it, and so it is testable; `ProviderCatalog` owns everything else about a provider and
+/// agree on it, and so it is testable; `ProviderRegistry` owns everything else about a provider and
 /// this is the one fact that varies request by request (a model can appear on a provider only for some
 /// snapshots).
 /// </summary>

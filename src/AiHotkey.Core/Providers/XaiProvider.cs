@@ -94,7 +94,7 @@ public sealed class XaiProvider : HttpAiProvider
     /// <summary>
     /// Cost in USD, converted from the unit the provider reports: xAI's <c>cost_in_usd_ticks</c>
     /// (1e-10 USD), with <c>cost_in_nano_usd</c> (1e-9 USD) as the fallback. Returns null when
-    /// neither is present, so <see cref="CostLedger"/> estimates instead.
+    /// neither is present, so <see cref="Pricing.PriceService"/> estimates instead.
     /// </summary>
     internal static decimal? ReportedCost(JsonNode? usage)
     {

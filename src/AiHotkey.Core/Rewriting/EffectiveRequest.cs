@@ -21,7 +21,7 @@ public sealed record EffectiveRequest
     public required string Instructions { get; init; }
     public required string WritingStyle { get; init; }
 
-    /// <summary>True for templates whose source is material to process rather than text to rewrite (#51).</summary>
+    /// <summary>True for templates whose source is material to process rather than text to rewrite.</summary>
     public required bool TaskNeutralWording { get; init; }
 
     /// <summary>
