@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AiHotkey.Core.Logging;
+using AiHotkey.Core.Providers;
 
 namespace AiHotkey.Core.Pricing;
 
@@ -49,7 +50,7 @@ public sealed class PriceList
 
         // models.dev lists Gemini models as "gemini-…", while the live model list
         // comes back as "models/gemini-…".
-        if (providerId == "gemini" && id.StartsWith("models/", StringComparison.OrdinalIgnoreCase))
+        if (providerId == ProviderIds.Gemini && id.StartsWith("models/", StringComparison.OrdinalIgnoreCase))
             id = id["models/".Length..];
 
         return models.TryGetValue(id, out var price) ? price : null;

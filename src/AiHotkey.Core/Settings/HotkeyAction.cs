@@ -23,7 +23,7 @@ public sealed class HotkeyAction
     /// </summary>
     public string TemplateId { get; set; }
 
-    public string ProviderId { get; set; } = "openai";
+    public string ProviderId { get; set; } = ProviderIds.OpenAI;
     public string Model { get; set; } = "";
 
     /// <summary>
