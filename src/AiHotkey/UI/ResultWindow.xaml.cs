@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Clipboard = System.Windows.Clipboard;
-using Cursor = System.Windows.Forms.Cursor;
 using Screen = System.Windows.Forms.Screen;
 using VisualTreeHelper = System.Windows.Media.VisualTreeHelper;
 using Brushes = System.Windows.Media.Brushes;
