@@ -158,7 +158,7 @@ public sealed class RewriteWorkflow
         {
             _notify.Notify("AI Hotkey trial has ended",
                 editions.Length == 0
-                    ? "Buy a license ($29) or enter your license key in Settings to keep rewriting."
+                    ? $"Buy a license ({Product.Price}) or enter your license key in Settings to keep rewriting."
                     : "Buy a license or enter your key in Settings." + editions,
                 NotificationKind.Warning);
             LicenseNeeded?.Invoke(this, EventArgs.Empty);
@@ -172,7 +172,7 @@ public sealed class RewriteWorkflow
             _lastGraceReminder = today;
             _notify.Notify("AI Hotkey trial has ended",
                 editions.Length == 0
-                    ? $"Rewriting stops in {license.DaysRemaining} day{(license.DaysRemaining == 1 ? "" : "s")}. Buy a license ($29) to keep using it."
+                    ? $"Rewriting stops in {license.DaysRemaining} day{(license.DaysRemaining == 1 ? "" : "s")}. Buy a license ({Product.Price}) to keep using it."
                     : $"Rewriting stops in {license.DaysRemaining} day{(license.DaysRemaining == 1 ? "" : "s")}." + editions,
                 NotificationKind.Warning);
         }
