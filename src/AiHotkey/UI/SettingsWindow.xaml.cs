@@ -121,7 +121,6 @@ public partial class SettingsWindow : Window
         ParkedText.Text = $"{parked} hotkey{(parked == 1 ? " is" : "s are")} paused and kept: your license covers fewer. Pro brings {(parked == 1 ? "it" : "them")} back.";
         ParkedText.Visibility = parked == 0 ? Visibility.Collapsed : Visibility.Visible;
         AddButton.IsEnabled = HotkeyAccess.CanAddProHotkey(_draft, _licenseState);
-        RemoveButton.IsEnabled = _selected != _draft.Primary;
     }
 
     private HotkeyRowItem Row(HotkeyAction action)
