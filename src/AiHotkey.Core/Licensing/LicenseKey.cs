@@ -1,5 +1,4 @@
 using System.Buffers.Text;
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -23,8 +22,6 @@ public static class LicenseKey
     /// <summary>Shown when the text is shaped like a key but was not signed for this product.</summary>
     public const string SignatureMessage =
         "This license key isn't valid. Check that you copied the whole key, or email " + Product.SupportEmail + ".";
-
-    private const string InstantFormat = "yyyy-MM-dd'T'HH:mm:ss'Z'";
 
     /// <summary>
     /// The license the key grants, or null with a message the user can act on when it is blank,
@@ -89,14 +86,10 @@ public static class LicenseKey
         {
             return new LicenseInfo(fields[1], edition, null);
         }
-        if (fields[0] == "2" && fields.Length == 5 && TryInstant(fields[3], out var issued) && TryInstant(fields[4], out var ends))
+        if (fields[0] == "2" && fields.Length == 5 && LicenseManager.TryInstant(fields[3], out var issued) && LicenseManager.TryInstant(fields[4], out var ends))
         {
             return new LicenseInfo(fields[1], edition, new ActivationWindow(issued, ends));
         }
         return null;
     }
-
-    private static bool TryInstant(string text, out DateTime utc) =>
-        DateTime.TryParseExact(text, InstantFormat, CultureInfo.InvariantCulture,
-            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out utc);
 }

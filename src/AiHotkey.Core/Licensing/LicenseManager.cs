@@ -292,7 +292,7 @@ public sealed class LicenseManager
     private static string Instant(DateTime utc) => utc.ToString(InstantFormat, CultureInfo.InvariantCulture);
 
     /// <summary>Reads back an instant; false on anything but the exact fixed-width form.</summary>
-    private static bool TryInstant(string text, out DateTime utc) =>
+    internal static bool TryInstant(string text, out DateTime utc) =>
         DateTime.TryParseExact(text, InstantFormat, CultureInfo.InvariantCulture,
             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out utc);
 
