@@ -296,7 +296,7 @@ public sealed class RewriteWorkflow
         // The marker is applied after the model call and before delivery, so every delivery mode
         // carries it.
         if (license.AddsTrialMarker)
-            result = TrialMarker.Apply(result, isPrimary ? "[Trial Version] " : "[Pro Trial] ");
+            result = TrialMarker.Apply(result, isPrimary ? Product.TrialMarker : Product.ProTrialMarker);
 
         // 5. Deliver: replace in-place, copy to clipboard, preview, or a
         //     "Result" window when the target is not editable.
