@@ -114,7 +114,7 @@ public sealed class KeyboardInput
         var sent = NativeMethods.SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<NativeMethods.INPUT>());
         // A partial count means some events were blocked. It is only logged, and the caller is not
         // told.
-        if (sent != (uint)inputs.Length)
+        if (sent != inputs.Length)
         {
             // UIPI: this process is not elevated, and the focused window is.
             _log.Warn($"SendInput delivered {sent} of {inputs.Length} events (error {Marshal.GetLastWin32Error()}). The target window may be running as administrator.");
